@@ -230,6 +230,7 @@ namespace DordeNo.ursa
 			// The longer marker is tried first because the shorter one is its prefix. Matching the
 			// shorter one first would leave its extra characters at the start of the token text.
 			string[] asIni = { "ctfData=3D", "ctfData=" };
+			string sOriginal = token;
 			SecurIdToken t;
 
 			// try to find an INI section; first variation in sdtid file
@@ -301,9 +302,9 @@ namespace DordeNo.ursa
 
 			// some smartphone tokens can be converted with just a little addl processing
 			if (!bIsSdtid &&
-				(token.StartsWith("com.rsa.securid.iphone://ctf", StringComparison.CurrentCultureIgnoreCase)
-				|| token.StartsWith("com.rsa.securid://ctf", StringComparison.CurrentCultureIgnoreCase)
-				|| token.StartsWith("http://127.0.0.1/securid/ctf", StringComparison.CurrentCultureIgnoreCase)))
+				(sOriginal.StartsWith("com.rsa.securid.iphone://ctf", StringComparison.CurrentCultureIgnoreCase)
+				|| sOriginal.StartsWith("com.rsa.securid://ctf", StringComparison.CurrentCultureIgnoreCase)
+				|| sOriginal.StartsWith("http://127.0.0.1/securid/ctf", StringComparison.CurrentCultureIgnoreCase)))
 			{
 				t._bIsSmartphone = true;
 			}
