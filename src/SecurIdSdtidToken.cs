@@ -53,8 +53,8 @@ namespace DordeNo.ursa
 			SecurIdToken token)
 			: base(token)
 		{
-			_secret = null;
-			_tokenMac = null;
+			_secret = (token as SecurIdSdtidToken)?._secret;
+			_tokenMac = (token as SecurIdSdtidToken)?._tokenMac;
 		}
 
 

@@ -539,7 +539,7 @@ namespace DordeNo.ursa
 
 			// copy serial number; serial number has been validated as decimal digits at this point
 			iOffset = 8;
-			// Serial must hold at least SerialChars characters here, or the indexing throws.
+			// Serial is left-zero-filled to at least SerialChars characters.
 			for (int i = 4; i < SerialChars; i += 2, iOffset += 1)	// 4 is to skip type byte for version 2 tokens
 				ret[iOffset] = (byte) (((Serial[i] - '0') << 4) | (Serial[i + 1] - '0'));
 
@@ -675,12 +675,12 @@ namespace DordeNo.ursa
 		/// A token counts as empty until a decoder sets a serial; SecurIdV2Token also requires an
 		/// encrypted seed.
 		/// </summary>
-		public virtual bool IsEmpty { get { return Serial.Length == 0; } }
+		public virtual bool IsEmpty { get { return _sSerial.Length == 0; } }
 
 		/// <summary>
 		/// Returns the token serial number.
 		/// </summary>
-		public string Serial { get { return _sSerial; } }
+		public string Serial { get { return _sSerial.PadLeft(SerialChars, '0'); } }
 
 		/// <summary>
 		/// Returns the encrypted seed.

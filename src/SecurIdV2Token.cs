@@ -102,10 +102,10 @@ namespace DordeNo.ursa
 			SecurIdToken token)
 			: base(token)
 		{
-			// These run after the base constructor, so they are zero even when the copied source
-			// was itself decoded.
-			_decryptedSeedHash = 0;
-			_deviceIdHash = 0;
+			// The base constructor copies only base fields, so the hashes come from a V2 source
+			// here and are zero otherwise.
+			_decryptedSeedHash = (token as SecurIdV2Token)?._decryptedSeedHash ?? 0;
+			_deviceIdHash = (token as SecurIdV2Token)?._deviceIdHash ?? 0;
 		}
 
 
@@ -137,12 +137,13 @@ namespace DordeNo.ursa
 					ursaError.DeviceIdInvalid);
 
 			// decrypt and check hash
-			_decryptedSeed = ursaEncryption.AesECBDecrypt(key, EncryptedSeed);
-			ushort hash = ursaEncryption.ComputeShortMAC(DecryptedSeed, 16);
+			byte[] seed = ursaEncryption.AesECBDecrypt(key, EncryptedSeed);
+			ushort hash = ursaEncryption.ComputeShortMAC(seed, 16);
 			// Success is judged only by the MAC of the decrypted seed matching the stored seed
-			// hash, so a wrong password shows up here as DecryptionFailed.
+			// hash, so a wrong password shows up here as DecryptionFailed and no seed is kept.
 			if (hash != _decryptedSeedHash)
 				throw new ursaException(ursaError.DecryptionFailed);
+			_decryptedSeed = seed;
 		}
 
 
@@ -159,11 +160,11 @@ namespace DordeNo.ursa
 
 			// validate presence of password or device ID
 			ushort deviceIdHash = 0;
-			// A non-empty password or device ID sets the matching prompt flag on this token
-			// itself. The flags are not cleared for empty values, so they stay set for later
-			// exports and for ToString.
-			if (pass.Length > 0) _bFlagPasswordPrompt = true;
-			if (devid.Length > 0) _bFlagSnPrompt = true;
+			// The prompt flags of this token itself follow the new password and device ID: set
+			// when non-empty and cleared when empty, so they stay so for later exports and for
+			// ToString.
+			_bFlagPasswordPrompt = pass.Length > 0;
+			_bFlagSnPrompt = devid.Length > 0;
 
 			// build bit string
 			StringBuilder sb = new StringBuilder();

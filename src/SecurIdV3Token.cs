@@ -81,11 +81,12 @@ namespace DordeNo.ursa
 			SecurIdToken token)
 			: base(token)
 		{
-			_deviceIdHash = null;
-			_passwordHash = null;
-			_nonce = null;
-			_encryptedPayload = null;
-			_mac = null;
+			SecurIdV3Token v3 = token as SecurIdV3Token;
+			_deviceIdHash = v3?._deviceIdHash;
+			_passwordHash = v3?._passwordHash;
+			_nonce = v3?._nonce;
+			_encryptedPayload = v3?._encryptedPayload;
+			_mac = v3?._mac;
 		}
 
 
@@ -146,9 +147,9 @@ namespace DordeNo.ursa
 
 			devid = ScrubDeviceID(devid);
 
-			// As in SecurIdV2Token, a non-empty password or device ID sets its prompt flag.
-			if (pass.Length > 0) _bFlagPasswordPrompt = true;
-			if (devid.Length > 0) _bFlagSnPrompt = true;
+			// As in SecurIdV2Token, the prompt flags follow the new password and device ID.
+			_bFlagPasswordPrompt = pass.Length > 0;
+			_bFlagSnPrompt = devid.Length > 0;
 
 			byte[] devidBytes = GetDeviceIdBytes(devid);
 			byte[] passBytes = Encoding.UTF8.GetBytes(pass);

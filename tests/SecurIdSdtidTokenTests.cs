@@ -51,6 +51,12 @@ namespace DordeNo.ursa.Tests
 			Assert.Equal(Seed, Convert.ToHexStringLower(t.DecryptedSeed));
 			Assert.Equal(SecurIdV3TokenTests.Fields(v2), SecurIdV3TokenTests.Fields(t));
 			Assert.Equal("59992723", t.ComputeTokencode(Time, "1234"));
+
+			// A serial stored without its leading zero is left-zero-filled.
+			t = SecurIdToken.Parse(v2.AsSdtidToken.Export("pw", null).Replace("<SN>0", "<SN>"));
+			t.Decrypt("pw", null);
+			Assert.Equal("055923053083", t.Serial);
+			Assert.Equal("59992723", t.ComputeTokencode(Time, "1234"));
 			Assert.Equal(ursaError.TokenNeedsDecrypted, ErrorOf(() => SecurIdToken.Parse(Plain).AsSdtidToken.Export("pw", null)));
 		}
 	}

@@ -115,6 +115,12 @@ namespace DordeNo.ursa.Tests
 			Assert.Equal(Seed, Convert.ToHexStringLower(t.DecryptedSeed));
 			Assert.Equal("59992723", t.ComputeTokencode(Time, "1234"));
 			Assert.Equal(ursaError.TokenNeedsDecrypted, ErrorOf(() => SecurIdToken.Parse(Plain).Export("", "")));
+
+			// A locked token exported without password and device ID opens without them.
+			t = SecurIdToken.Parse(Decrypted(Locked).Export("", ""));
+			Assert.False(t.IsPasswordRequired || t.IsDeviceIdRequired);
+			t.Decrypt(null, null);
+			Assert.Equal(Seed, Convert.ToHexStringLower(t.DecryptedSeed));
 		}
 
 		[Fact]

@@ -86,8 +86,8 @@ namespace DordeNo.ursa.Extensions
 			Int32 bitPos = 16 - (Int32)bitsPerChar;
 			for (UInt32 bitOffset = 0; bitOffset < totalBits; idx++)
 			{
-				UInt16 s = (UInt16)(((UInt32)data[bitNum] << 8) | data[bitNum + 1]);
-				arr[idx] = (Char)((((s >> bitPos) & 0x7) + '0'));
+				UInt16 s = (UInt16)(((UInt32)data[bitNum] << 8) | (bitNum + 1 < data.Length ? data[bitNum + 1] : (Byte)0));
+				arr[idx] = (Char)((((s >> bitPos) & ((1 << (Int32)bitsPerChar) - 1)) + '0'));
 				bitPos -= (Int32)bitsPerChar;
 				if (bitPos < 0)
 				{

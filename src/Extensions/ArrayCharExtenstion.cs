@@ -27,7 +27,8 @@ namespace DordeNo.ursa.Extensions
 
 				c <<= bitPos;
 				bytes[byteIdx] |= (Byte)(c >> 8);
-				bytes[byteIdx + 1] |= (Byte)(c & 0xFF);
+				if (byteIdx + 1 < bytes.Length)
+					bytes[byteIdx + 1] |= (Byte)(c & 0xFF);
 				bitPos -= (Int32)bitsPerChar;
 				if (bitPos < 0)
 				{
