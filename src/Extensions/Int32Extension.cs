@@ -7,7 +7,7 @@ using System;
 
 namespace DordeNo.ursa.Extensions
 {
-	static class UInt32Extension
+	static class Int32Extension
 	{
 		public static byte[] ToPackedBCD(this Int32 val)
 		{

@@ -6,7 +6,7 @@ using System;
 
 namespace DordeNo.ursa.Extensions
 {
-	static class ArrayCharExtenstion
+	static class ArrayCharExtension
 	{
 		/// <summary>
 		/// Each digit's value is masked to bitsPerChar bits and ORed into a two-byte window at
