@@ -597,14 +597,14 @@ namespace DordeNo.ursa
 		/// <summary>
 		/// Converts a packed date to a DateTime object.
 		/// </summary>
-		/// <param name="securdIdDate">The packed date.</param>
+		/// <param name="securIdDate">The packed date.</param>
 		/// <returns></returns>
 		protected DateTime ConvertSecuridDate(
-			ushort securdIdDate)
+			ushort securIdDate)
 		{
 			// Dates count whole days from a fixed UTC epoch, so a stored value of 10 means ten
 			// days after it. The ushort parameter limits dates to 65535 days after the epoch.
-			return new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(securdIdDate);
+			return new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(securIdDate);
 		}
 
 

@@ -283,20 +283,20 @@ namespace DordeNo.ursa
 				SerialChars + VerChars, BinEncChars * TokenBitsPerChar, TokenBitsPerChar);
 			bits.CopyTo(0, _encryptedSeed, 0,
 				Math.Min(16, bits.Length));
-			ushort bits_16 = bits.GetBits(16 * 8, 16);
+			ushort flags = bits.GetBits(16 * 8, 16);
 
 			// extended properties
-			_iIntervalSeconds = ((bits_16 & 3) != 0 ? 60 : 30);
-			_bFlagLocalPin = ((bits_16 & 8) != 0);
-			_bFlagAddPin = ((bits_16 & 16) != 0);
+			_iIntervalSeconds = ((flags & 3) != 0 ? 60 : 30);
+			_bFlagLocalPin = ((flags & 8) != 0);
+			_bFlagAddPin = ((flags & 16) != 0);
 			// Three bits hold digits minus one: 0x140 >> 6 = 5, giving 6 digits.
-			_iDigits = ((bits_16 & 0x1C0) >> 6) + 1;
-			_bFlagTimeDerivedSeeds = ((bits_16 & 0x200) != 0);
-			_bFlagMode = ((bits_16 & 0x400) != 0);
-			_bFlagAppDerivedSeeds = ((bits_16 & 0x800) != 0);
-			_bFlagSnPrompt = ((bits_16 & 0x1000) != 0);
-			_bFlagPasswordPrompt = ((bits_16 & 0x2000) != 0);
-			_bFlag128Bit = ((bits_16 & 0x4000) != 0);
+			_iDigits = ((flags & 0x1C0) >> 6) + 1;
+			_bFlagTimeDerivedSeeds = ((flags & 0x200) != 0);
+			_bFlagMode = ((flags & 0x400) != 0);
+			_bFlagAppDerivedSeeds = ((flags & 0x800) != 0);
+			_bFlagSnPrompt = ((flags & 0x1000) != 0);
+			_bFlagPasswordPrompt = ((flags & 0x2000) != 0);
+			_bFlag128Bit = ((flags & 0x4000) != 0);
 
 			// expiration date
 			_dtExpiration = ConvertSecuridDate(bits.GetBits(16 * 8 + 16, 14));
