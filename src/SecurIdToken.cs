@@ -471,8 +471,8 @@ namespace DordeNo.ursa
 
 				for (int i = 0; i < pin.Length && i < str_c.Length; i++)
 				{
-					str_c[str_c.Length - 1 - i] = (char) ((((((int) str_c[str_c.Length - 1 - i]) - 48)
-						+ (((int) pin[pin.Length - 1 - i]) - 48)) % 10) + 48);
+					str_c[str_c.Length - 1 - i] = (char) ((((str_c[str_c.Length - 1 - i] - 48)
+						+ (pin[pin.Length - 1 - i] - 48)) % 10) + 48);
 				}
 
 				str = new string(str_c);

@@ -171,11 +171,11 @@ namespace DordeNo.ursa
 			// The version character is always written as 2, and the serial is padded with null
 			// characters to reach 13 characters in total.
 			sb.Append("2");
-			if (sb.Length < 1)
-				sb.Append('\0', 1 - sb.Length);
+			if (sb.Length < VerChars)
+				sb.Append('\0', VerChars - sb.Length);
 			sb.Append(this.Serial);
-			if (sb.Length < 13)
-				sb.Append('\0', 13 - sb.Length);
+			if (sb.Length < VerChars + SerialChars)
+				sb.Append('\0', VerChars + SerialChars - sb.Length);
 
 			// 63 zeroed bytes hold the 189-bit payload: the seed in bits 0–127, flags in 128–143,
 			// expiration in 144–157, the seed hash in 159–173 and the device ID hash in 174–188.
@@ -262,7 +262,7 @@ namespace DordeNo.ursa
 				token.Length - ChecksumChars, ChecksumBits, TokenBitsPerChar);
 			// The last 5 characters carry the checksum, which must equal the short MAC of all the
 			// characters before them.
-			ushort checksum_i = (ushort) checksum.GetBits(0, ChecksumBits);
+			ushort checksum_i = checksum.GetBits(0, ChecksumBits);
 			ushort hash = ursaEncryption.ComputeShortMAC(
 				token.ToCharArray().ToByteArray(),
 				token.Length - ChecksumChars);
@@ -274,7 +274,7 @@ namespace DordeNo.ursa
 			_version = token[0] - '0';
 			// The first digit is the version and the next 12 are the serial. The version later
 			// decides which device ID characters GetEncryptionKey keeps.
-			_sSerial = token.Substring(VerChars, 12);
+			_sSerial = token.Substring(VerChars, SerialChars);
 			_encryptedSeed = new byte[16];
 			_encryptedSeed.SetAll(0);
 			// The payload is decoded from character 13 as 63 × 3 = 189 bits. The first 16 bytes

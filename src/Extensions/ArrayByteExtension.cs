@@ -62,7 +62,7 @@ namespace DordeNo.ursa.Extensions
 
 			for (Int32 bitCount = 0; bitCount < totalBits && curByte < data.Length; bitCount++)
 			{
-				if (((UInt32)val & (1 << (bits - 1))) > 0) data[curByte] |=  (Byte)(1 << (7 - (Int32)startBit));
+				if ((val & (1 << (bits - 1))) > 0) data[curByte] |=  (Byte)(1 << (7 - (Int32)startBit));
 				else                                       data[curByte] &= (Byte)~(1 << (7 - (Int32)startBit));
 				val <<= 1;
 				if (++startBit == 8)
